@@ -115,17 +115,17 @@ namespace Tools.Sharepoint.Spome
                 catch (Exception e)
                 {
                     Console.WriteLine("Error in SPWeb {0}: {1}", webName, e.Message);
+                    // Skips the rest of this area, so a failed area's child elements are never
+                    // imported.
+                    nodeXml.Skip();
                     return;
                 }
                 Console.WriteLine("done!");
 
 
-                // The first Read moved the subtree reader onto this web's own element, and this
-                // Read moves past it, so Digest only sees the child areas, pages and lists.
+                // The first Read moved the subtree reader onto this web's own element, and Digest
+                // reads on from there, so it sees every child area, page and list.
                 web = myWeb;
-                // An area that failed above returns before this point, so its child elements are
-                // never imported.
-                nodeXml.Read();
                 ESPWeb.Digest(web, nodeXml, excludePages);
             }
         }
@@ -679,6 +679,12 @@ namespace Tools.Sharepoint.Spome
                     {
                         Console.WriteLine(string.Format("Processing web: {0}", subWeb.Title));
                         DigestContentTypes(subWeb, nodeXml.ReadSubtree());
+                    }
+                    else if (nodeXml.Depth > 0)
+                    {
+                        // Depth 0 is the area element that a recursive call was handed, whose web
+                        // was matched by its caller; any other area is skipped here.
+                        nodeXml.ReadSubtree().Close();
                     }
 
 

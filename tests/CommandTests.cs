@@ -193,6 +193,38 @@ namespace Tools.Sharepoint.Spome.Tests
             Assert.Contains("Fatal Error:  Unable to open Web. Please Check url.", Run("-e", "http://intranet/sites/none", Temp("none.xml")));
         }
 
+        [Fact]
+        public void AFailedAreaImportsNoneOfItsChildren()
+        {
+            File.WriteAllText(Temp("team.xml"), "<MOSSDWLib><TestPortal><TestArea UrlName=\"team\" IsVisible=\"true\">"
+                + "<TestPage Name=\"lost.aspx\" PageLayout=\"sollanixArticle.aspx\" Title=\"Lost\" /><TestArea UrlName=\"lost\" /></TestArea></TestPortal></MOSSDWLib>");
+
+            Assert.Contains("Error in SPWeb team", Run("-i", Portal, Temp("team.xml")));
+            Assert.DoesNotContain(XDocument.Load(farm).Descendants("Item"), i => Attr(i, "Name") == "lost.aspx");
+            Assert.DoesNotContain(XDocument.Load(farm).Descendants("Web"), w => Attr(w, "Url").EndsWith("/lost"));
+        }
+
+        [Fact]
+        public void AnUnindentedFileImportsTheFirstChildOfEachArea()
+        {
+            Run("-e", Portal, Temp("portal.xml"));
+            XDocument.Load(Temp("portal.xml")).Save(Temp("flat.xml"), SaveOptions.DisableFormatting);
+            Run("-i", Target, Temp("flat.xml"));
+
+            Assert.Equal("Draft story", Attr(Item(Web(Target + "/news"), "Pages", "draft.aspx"), "Title"));
+            Assert.Equal("Projects", Attr(Web(Target + "/team/projects"), "Title"));
+        }
+
+        [Fact]
+        public void ContentTypesOfAnAreaWithoutAWebAreSkippedWithItsSubtree()
+        {
+            File.WriteAllText(Temp("types.xml"), "<MOSSDWLib><TestPortal><TestArea UrlName=\"missing\"><SPContentType xmlns=\"Article Page\" />"
+                + "<TestArea UrlName=\"archive\"><SPContentType xmlns=\"Welcome Page\" /></TestArea></TestArea></TestPortal></MOSSDWLib>");
+            Run("-c", "-i", Target, Temp("types.xml"));
+
+            Assert.Empty(Web(Target).Descendants("List").Elements("ContentType"));
+        }
+
         private static string Attr(XElement element, string name)
         {
             return (string)element.Attribute(name);
