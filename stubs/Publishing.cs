@@ -166,7 +166,6 @@ namespace Microsoft.SharePoint.Publishing
 
         public string Title
         {
-            get { return (string)ListItem.Element.Attribute("Title"); }
             set { ListItem.Element.SetAttributeValue("Title", value); }
         }
 

@@ -81,19 +81,16 @@ namespace Microsoft.SharePoint
 
         public bool EnableVersioning
         {
-            get { return SPFarm.Flag(Element, "EnableVersioning", false); }
             set { Element.SetAttributeValue("EnableVersioning", value); }
         }
 
         public bool EnableMinorVersions
         {
-            get { return SPFarm.Flag(Element, "EnableMinorVersions", false); }
             set { Element.SetAttributeValue("EnableMinorVersions", value); }
         }
 
         public Guid DefaultContentApprovalWorkflowId
         {
-            get { return (Guid?)Element.Attribute("DefaultContentApprovalWorkflowId") ?? Guid.Empty; }
             set { Element.SetAttributeValue("DefaultContentApprovalWorkflowId", value); }
         }
 
