@@ -26,7 +26,8 @@ namespace Tools.Sharepoint.Spome
         /// <param name="url">The URL.</param>
         public static void ResetPermissions(string url)
         {
-            using (SPWeb parentWeb = new SPSite(url).OpenWeb())
+            using (SPSite site = new SPSite(url))
+            using (SPWeb parentWeb = site.OpenWeb())
             { 
                 foreach (SPWeb web in parentWeb.Webs)
                 {
@@ -36,6 +37,7 @@ namespace Tools.Sharepoint.Spome
                     // Only webs with unique role assignments are reset. Webs that already inherit
                     // are left unchanged.
                     if (web.HasUniqueRoleAssignments) web.ResetRoleInheritance();                            
+                    web.Dispose();
                 }
             }
         }
@@ -170,11 +172,12 @@ namespace Tools.Sharepoint.Spome
             }
 
             // The recursion reaches every sub-web. Each sub-web is wrapped in a new ESPWeb, and
-            // its Pages list is approved before its own children.
+            // its Pages list is approved before its own children; it is disposed afterwards.
             foreach (SPWeb subWeb in web.Webs)
             {
                 ESPWeb myWeb = new ESPWeb(subWeb);
                 myWeb.ApproveAllPages();                
+                subWeb.Dispose();
             }
         }
 
@@ -334,6 +337,7 @@ namespace Tools.Sharepoint.Spome
                     }
                 } while (xmlExport.Read());
             }
+            xmlExport.Close();
             Console.WriteLine("DONE");
             return true;
         }
@@ -357,6 +361,7 @@ namespace Tools.Sharepoint.Spome
             XmlTextReader xmlExport = new XmlTextReader(clientFile);
             xmlExport.XmlResolver = null;
             DigestContentTypes(web, xmlExport);
+            xmlExport.Close();
             Console.WriteLine("DONE");
         }
 
@@ -397,6 +402,7 @@ namespace Tools.Sharepoint.Spome
             foreach (SPWeb w in this.web.Webs)
             {
                 WriteWebToXml(w, xmlExport);
+                w.Dispose();
             }
 
             xmlExport.WriteEndElement();
@@ -469,6 +475,7 @@ namespace Tools.Sharepoint.Spome
             foreach (SPWeb w in this.web.Webs)
             {
                 WriteWebContentTypesToXml(w, xmlExport);
+                w.Dispose();
             }
             xmlExport.WriteEndElement();
 
@@ -495,6 +502,7 @@ namespace Tools.Sharepoint.Spome
             xmlExport.XmlResolver = null;
             Console.WriteLine("Importing Entire Web...");
             Digest(this.web, xmlExport, excludePages);
+            xmlExport.Close();
             Console.WriteLine("DONE");
         }
 
@@ -547,21 +555,19 @@ namespace Tools.Sharepoint.Spome
         /// </summary>
         public void RebuildPageLayoutsList()
         {
-            // Clearing __PageLayouts empties the stored list of allowed page layouts before all
-            // layouts are allowed again.
-            web.AllProperties["__PageLayouts"] = string.Empty;
-            web.Update();
-
             PublishingWeb webTarget = null;
 
             if (PublishingWeb.IsPublishingWeb(web))
             {
+                // Clearing __PageLayouts empties the stored list of allowed page layouts before all
+                // layouts are allowed again.
+                web.AllProperties["__PageLayouts"] = string.Empty;
+                web.Update();
                 webTarget = PublishingWeb.GetPublishingWeb(web);
             }
             else
             {
-                // The property has already been cleared and saved before this check, so a
-                // non-publishing web still loses its stored layout list.
+                // A non-publishing web is refused before anything is changed.
                 throw new ArgumentException("The SPWeb must be a PublishingWeb", "web");
             }
 
@@ -602,6 +608,7 @@ namespace Tools.Sharepoint.Spome
                     foreach (SPWeb subWeb in site.AllWebs)
                     {
                         RebuildApprovalWorkflow(subWeb.Url, spWfAssocOrig);
+                        subWeb.Dispose();
                     }
                 }
             }
@@ -805,9 +812,10 @@ namespace Tools.Sharepoint.Spome
                         string desc = piRow["FileLeafRef"].ToString().Trim();
                         // The layout field holds "url, description". Everything before the first
                         // comma is the layout URL. For example "/_catalogs/masterpage/News.aspx,
-                        // News" gives "/_catalogs/masterpage/News.aspx".
+                        // News" gives "/_catalogs/masterpage/News.aspx". A field with no comma is
+                        // taken whole.
                         int lastUrlPos = piRow["PublishingPageLayout"].ToString().IndexOf(',');
-                        string pLayout = piRow["PublishingPageLayout"].ToString().Substring(0, lastUrlPos).Trim();
+                        string pLayout = (lastUrlPos != -1 ? piRow["PublishingPageLayout"].ToString().Substring(0, lastUrlPos) : piRow["PublishingPageLayout"].ToString()).Trim();
                         //Chop Off the //server/PublishingImages/ part at the beginning:
                         lastUrlPos= pLayout.LastIndexOf('/') + 1;
                         string title = piRow["Title"].ToString().Trim(); ;
@@ -858,6 +866,7 @@ namespace Tools.Sharepoint.Spome
             foreach (SPWeb w in web.Webs)
             {
                 WriteWebToXml(w, xmlExport);
+                w.Dispose();
             }
 
             xmlExport.WriteEndElement();
@@ -879,6 +888,7 @@ namespace Tools.Sharepoint.Spome
             foreach (SPWeb w in web.Webs)
             {
                 WriteWebContentTypesToXml(w, xmlExport);
+                w.Dispose();
             }
 
             xmlExport.WriteEndElement();

@@ -9,8 +9,8 @@ namespace Tools.Sharepoint.Spome
 
 
 		/// <summary>
-		/// The site is disposed when the using block ends, but the returned web is still open and
-		/// must be disposed by the caller.
+		/// The site is left open, because disposing it would close the web opened from it too; the
+		/// returned web and its site stay open for as long as the caller uses the web.
 		/// </summary>
 		public static SPWeb Connect(string url)
 		{
@@ -18,13 +18,11 @@ namespace Tools.Sharepoint.Spome
 			try
 			{
 				Console.WriteLine("Opening site '{0}'...", url);
-				using (SPSite site = new SPSite(url))
-				{
-					Console.WriteLine("Site opened!");
-					Console.WriteLine("Opening web...");
-					web = site.OpenWeb();
-					Console.WriteLine("Web opened!");
-				}
+				SPSite site = new SPSite(url);
+				Console.WriteLine("Site opened!");
+				Console.WriteLine("Opening web...");
+				web = site.OpenWeb();
+				Console.WriteLine("Web opened!");
 			}
 			catch (Exception e)
 			{

@@ -56,6 +56,15 @@ namespace Tools.Sharepoint.Spome.Tests
             XElement team = portal.Elements("TestArea").Last();
             Assert.Empty(team.Elements("TestPage"));
             Assert.Equal(("projects", "true"), (Attr(team.Element("TestArea"), "UrlName"), Attr(team.Element("TestArea"), "IsVisible")));
+
+            XDocument changed = XDocument.Load(farm);
+            Item(changed.Root.Element("Web").Element("Web"), "Pages", "launch.aspx").SetAttributeValue("PublishingPageLayout", "/_catalogs/masterpage/PlainLayout.aspx");
+            UseFarm(changed);
+            Run("-e", Portal, Temp("portal.xml"));
+
+            news = XDocument.Load(Temp("portal.xml")).Root.Element("TestPortal").Element("TestArea");
+            Assert.Equal("PlainLayout.aspx", Attr(news.Elements("TestPage").Last(), "PageLayout"));
+            Assert.Equal("archive", Attr(news.Element("TestArea"), "UrlName"));
         }
 
         [Fact]
