@@ -16,8 +16,7 @@ namespace Tools.Sharepoint.Spome
                 public ESPPage(SPWeb currWeb, XmlReader nodeXml)
                 {
 
-                        bool success = nodeXml.Read();
-                        if(success)
+                        if(nodeXml.Read())
                         {
 
                                 PublishingWeb espPubWeb = PublishingWeb.GetPublishingWeb(currWeb);

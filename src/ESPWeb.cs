@@ -87,7 +87,7 @@ namespace Tools.Sharepoint.Spome
                         // 1033 is the LCID passed for the new web. The parent's template is
                         // reused, the web gets unique permissions (true) and no URL conversion
                         // (false).
-                        myWeb = subWebs.Add(webName, title, desc, (uint)1033/*LCID*/, webTemplate, true, false);
+                        myWeb = subWebs.Add(webName, title, desc, 1033, webTemplate, true, false);
                     }
 
                     if (masterPage != null)
@@ -634,19 +634,19 @@ namespace Tools.Sharepoint.Spome
                 if (nodeXml.Name.Equals("TestArea") && nodeXml.IsStartElement())
                 {
                     //Crawling Above a Node
-                    ESPWeb subWeb = new ESPWeb(currWeb, nodeXml.ReadSubtree(), excludePages);
+                    new ESPWeb(currWeb, nodeXml.ReadSubtree(), excludePages);
                 }
                 else if (nodeXml.Name.Equals("TestPage") && nodeXml.IsStartElement() && !excludePages)
                 {
                     //Crawling A Page
 
-                    ESPPage myPage = new ESPPage(currWeb, nodeXml.ReadSubtree());
+                    new ESPPage(currWeb, nodeXml.ReadSubtree());
 
                 }
                 else if (nodeXml.Name.Equals("TestList") && nodeXml.IsStartElement())
                 {
                     //Crawling A List
-                    ESPList myList = new ESPList(currWeb, nodeXml.ReadSubtree());
+                    new ESPList(currWeb, nodeXml.ReadSubtree());
                 }
                 else if (nodeXml.Name.Equals("TestPortal") && nodeXml.IsStartElement())
                 {
@@ -818,7 +818,7 @@ namespace Tools.Sharepoint.Spome
                         string pLayout = (lastUrlPos != -1 ? piRow["PublishingPageLayout"].ToString().Substring(0, lastUrlPos) : piRow["PublishingPageLayout"].ToString()).Trim();
                         //Chop Off the //server/PublishingImages/ part at the beginning:
                         lastUrlPos= pLayout.LastIndexOf('/') + 1;
-                        string title = piRow["Title"].ToString().Trim(); ;
+                        string title = piRow["Title"].ToString().Trim();
                         string includeInNav = "false";
 
                         // The page is looked up by its "Pages/" relative path so that its

@@ -25,7 +25,7 @@ namespace Tools.Sharepoint.Spome {
                     // import, and everything after it is ignored. A one-character first argument
                     // throws IndexOutOfRangeException, which the catch below reports as a fatal
                     // error.
-                    char type = Convert.ToChar(args[0][1]);
+                    char type = args[0][1];
 
                     switch (type) {
                         case 'i':
