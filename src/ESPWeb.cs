@@ -164,11 +164,11 @@ namespace Tools.Sharepoint.Spome
         /// </summary>
         public void ApproveAllPages()
         {
-            SPList FPPages = web.Lists["Pages"];
+            SPList pages = web.Lists["Pages"];
 
-            if (FPPages != null)
+            if (pages != null)
             {
-                ApproveList(FPPages);
+                ApproveList(pages);
             }
 
             // The recursion reaches every sub-web. Each sub-web is wrapped in a new ESPWeb, and
@@ -187,10 +187,10 @@ namespace Tools.Sharepoint.Spome
         /// <param name="listName">Name of the list.</param>
         public void ApproveList(string listName)
         {
-            SPList FPList = web.Lists[listName];
-            if (FPList != null)
+            SPList list = web.Lists[listName];
+            if (list != null)
             {
-                ESPList mlist = new ESPList(FPList);
+                ESPList mlist = new ESPList(list);
                 mlist.ApproveList();
             }
             else
@@ -206,10 +206,10 @@ namespace Tools.Sharepoint.Spome
         /// <param name="destinationFile">The destination file.</param>
         public void ExportPageLayouts(string destinationFile)
         {
-            SPList FPList;
+            SPList gallery;
             try
             {
-                FPList = this.web.Lists["Master Page Gallery"];
+                gallery = this.web.Lists["Master Page Gallery"];
             }
             catch (Exception e) {
                 Console.WriteLine("Erro: {0}", e.Message);
@@ -235,20 +235,20 @@ namespace Tools.Sharepoint.Spome
 
             xmlExport.WriteStartElement("MOSSDWLib");
 
-            foreach (SPListItem File in FPList.Items)
+            foreach (SPListItem item in gallery.Items)
             {
                 try
                 {
-                    PageLayout PL = new PageLayout(File);
+                    PageLayout layout = new PageLayout(item);
                     // Only layouts whose name contains this fixed text are exported. All others in
                     // the gallery are skipped.
-                    if (PL.Name.Contains("sollanix"))
+                    if (layout.Name.Contains("sollanix"))
                     {
                         xmlExport.WriteStartElement("PageLayout");
-                        xmlExport.WriteAttributeString("Name", PL.Name);
+                        xmlExport.WriteAttributeString("Name", layout.Name);
                         // The export writes the name first and the content type second.
                         // ImportPageLayouts reads the two attributes in that order.
-                        xmlExport.WriteAttributeString("ContentType", PL.AssociatedContentType.Name);
+                        xmlExport.WriteAttributeString("ContentType", layout.AssociatedContentType.Name);
                         xmlExport.WriteEndElement();
                     }
                 }
@@ -272,11 +272,11 @@ namespace Tools.Sharepoint.Spome
         /// <param name="originFile">The origin file.</param>
         /// <returns></returns>
         public bool ImportPageLayouts(string originFile) {
-            SPList FPList;
+            SPList gallery;
             SPContentTypeCollection cTypeCol = web.ContentTypes;
             try
             {
-                FPList = this.web.Lists["Master Page Gallery"];
+                gallery = this.web.Lists["Master Page Gallery"];
             }
             catch (Exception e)
             {
@@ -293,36 +293,36 @@ namespace Tools.Sharepoint.Spome
 
             // XmlResolver is set to null so that the reader does not fetch external resources
             // referenced by the file.
-            XmlTextReader xmlExport = new XmlTextReader(clientFile);
-            xmlExport.XmlResolver = null;
+            XmlTextReader xmlImport = new XmlTextReader(clientFile);
+            xmlImport.XmlResolver = null;
 
             Console.WriteLine("Importing Page Layouts...");
 
-            if (xmlExport.Read())
+            if (xmlImport.Read())
             {
                 do
                 {
-                    if (xmlExport.NodeType == XmlNodeType.Element)
+                    if (xmlImport.NodeType == XmlNodeType.Element)
                     {
                         // Reads attributes by position, not by name: the first attribute is taken
                         // as the layout name and the second as its content type name, the order
                         // ExportPageLayouts writes them in.
-                        xmlExport.MoveToFirstAttribute();
-                        string PageLayoutName = xmlExport.Value;
-                        xmlExport.MoveToNextAttribute();
-                        string PageLayoutContentType = xmlExport.Value;
-                        foreach (SPListItem File in FPList.Items)
+                        xmlImport.MoveToFirstAttribute();
+                        string layoutName = xmlImport.Value;
+                        xmlImport.MoveToNextAttribute();
+                        string contentTypeName = xmlImport.Value;
+                        foreach (SPListItem item in gallery.Items)
                         {
                             try
                             {
-                                PageLayout PL = new PageLayout(File);
-                                if (PL.Name.Equals(PageLayoutName))
+                                PageLayout layout = new PageLayout(item);
+                                if (layout.Name.Equals(layoutName))
                                 {
                                     // The content type is looked up by name in this web's content
                                     // types, so it must already exist here before the layout can
                                     // be re-pointed to it.
-                                    PL.AssociatedContentType = cTypeCol[PageLayoutContentType];
-                                    PL.Update();
+                                    layout.AssociatedContentType = cTypeCol[contentTypeName];
+                                    layout.Update();
                                     // Stops at the first layout whose name matches, so only one
                                     // layout is updated per exported element.
                                     break;
@@ -335,9 +335,9 @@ namespace Tools.Sharepoint.Spome
                             }
                         }
                     }
-                } while (xmlExport.Read());
+                } while (xmlImport.Read());
             }
-            xmlExport.Close();
+            xmlImport.Close();
             Console.WriteLine("DONE");
             return true;
         }
@@ -358,10 +358,10 @@ namespace Tools.Sharepoint.Spome
             {
                 throw new Exception("Error Creating destination File" + e.Message);
             }
-            XmlTextReader xmlExport = new XmlTextReader(clientFile);
-            xmlExport.XmlResolver = null;
-            DigestContentTypes(web, xmlExport);
-            xmlExport.Close();
+            XmlTextReader xmlImport = new XmlTextReader(clientFile);
+            xmlImport.XmlResolver = null;
+            DigestContentTypes(web, xmlImport);
+            xmlImport.Close();
             Console.WriteLine("DONE");
         }
 
@@ -498,21 +498,21 @@ namespace Tools.Sharepoint.Spome
             {
                 throw new Exception("Error Creating destination File");
             }
-            XmlTextReader xmlExport = new XmlTextReader(clientFile);
-            xmlExport.XmlResolver = null;
+            XmlTextReader xmlImport = new XmlTextReader(clientFile);
+            xmlImport.XmlResolver = null;
             Console.WriteLine("Importing Entire Web...");
-            Digest(this.web, xmlExport, excludePages);
-            xmlExport.Close();
+            Digest(this.web, xmlImport, excludePages);
+            xmlImport.Close();
             Console.WriteLine("DONE");
         }
 
         /// <summary>
         /// Adds the content type.
         /// </summary>
-        /// <param name="pCType">Type of the p content.</param>
-        public void AddContentType(string pCType)
+        /// <param name="contentTypeName">The name of the content type.</param>
+        public void AddContentType(string contentTypeName)
         {
-            SPContentType cType = web.AvailableContentTypes[pCType];
+            SPContentType cType = web.AvailableContentTypes[contentTypeName];
             SPList pages = web.Lists["Pages"];
 
             ESPList myList = new ESPList(pages);
@@ -714,25 +714,25 @@ namespace Tools.Sharepoint.Spome
         private void ApproveList(SPList myList)
         {
             Console.WriteLine("Approving List {0}...", myList.Title);
-            foreach (SPListItem File in myList.Items)
+            foreach (SPListItem item in myList.Items)
             {
                 try
                 {
                     // Publishing pages are published as a major version and then approved, in that
                     // order, with the same comment.
-                    if (PublishingPage.IsPublishingPage(File))
+                    if (PublishingPage.IsPublishingPage(item))
                     {
-                        PublishingPage Page = PublishingPage.GetPublishingPage(File);
-                        SPFile file = Page.ListItem.File;
-                        string Comment = "Publishied by Sollanix Power Tool";
-                        file.Publish(Comment);
-                        file.Approve(Comment);
+                        PublishingPage page = PublishingPage.GetPublishingPage(item);
+                        SPFile file = page.ListItem.File;
+                        string comment = "Publishied by Sollanix Power Tool";
+                        file.Publish(comment);
+                        file.Approve(comment);
                    }
                     else {
                         // Other items only get their moderation status set to Approved. No new
                         // version is published.
-                        File.ModerationInformation.Status = SPModerationStatusType.Approved;
-                        File.Update();
+                        item.ModerationInformation.Status = SPModerationStatusType.Approved;
+                        item.Update();
                     }
 
                 }
@@ -745,7 +745,7 @@ namespace Tools.Sharepoint.Spome
                     // them.
                     if (!silentMode)
                     {
-                        Console.WriteLine("Could Not aprove {0}", File.DisplayName);
+                        Console.WriteLine("Could Not aprove {0}", item.DisplayName);
                         Console.WriteLine(e.Message);
                     }
                     continue;
@@ -809,7 +809,7 @@ namespace Tools.Sharepoint.Spome
                 {
                     foreach (DataRow piRow in dt.Rows)
                     {
-                        string desc = piRow["FileLeafRef"].ToString().Trim();
+                        string fileName = piRow["FileLeafRef"].ToString().Trim();
                         // The layout field holds "url, description". Everything before the first
                         // comma is the layout URL. For example "/_catalogs/masterpage/News.aspx,
                         // News" gives "/_catalogs/masterpage/News.aspx". A field with no comma is
@@ -824,7 +824,7 @@ namespace Tools.Sharepoint.Spome
                         // The page is looked up by its "Pages/" relative path so that its
                         // navigation flag can be read. Pages that are not found are exported with
                         // IncludeInNavigation set to false.
-                        PublishingPage page = pPages["Pages/" + desc];
+                        PublishingPage page = pPages["Pages/" + fileName];
 
                         if (page != null) { 
                         
@@ -848,7 +848,7 @@ namespace Tools.Sharepoint.Spome
                         }
 
                         xmlExport.WriteStartElement("TestPage");
-                        xmlExport.WriteAttributeString("Name", desc);
+                        xmlExport.WriteAttributeString("Name", fileName);
                         // Every page is written as checked in and set to change an existing page
                         // when imported.
                         xmlExport.WriteAttributeString("Status", "Checkedin");
@@ -901,26 +901,26 @@ namespace Tools.Sharepoint.Spome
         /// <returns>Data Table Containing Page Data in that Web.</returns>
         private DataTable GetWebDataTable(SPWeb web)
         {
-            SPList FPPages;
+            SPList pages;
             try
             {
                 // A web without a Pages list gives null, and its area is then written with no page
                 // elements.
-                FPPages = web.Lists["Pages"];
+                pages = web.Lists["Pages"];
             }
             catch
             {
                 return null;
             }
 
-            if (FPPages != null)
+            if (pages != null)
             {
                 SPQuery qry = new SPQuery();
                 // Pages are read sorted by Title, and only the three fields used by the export are
                 // fetched.
                 qry.Query = "<OrderBy><FieldRef Name=\"Title\" /></OrderBy>";
                 qry.ViewFields = "<FieldRef Name='PublishingPageLayout'/><FieldRef Name='FileLeafRef'/><FieldRef Name='Title' />";
-                SPListItemCollection spc = FPPages.GetItems(qry);
+                SPListItemCollection spc = pages.GetItems(qry);
 
                 if (spc != null)
                 {
